@@ -7,10 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MediaBrowser.Common.Cryptography;
 using MediaBrowser.Common.Net;
-using MediaBrowser.Model.Configuration;
-using MediaBrowser.Model.Net;
 using MediaBrowser.Model.Serialization;
 using MediaBrowser.Model.Services;
 using MediaBrowser.Model.Globalization;
@@ -854,5 +851,34 @@ namespace GarneVio
         public string text { get; set; }
         public string primary { get; set; }
         public string tier { get; set; }
+    }
+    public class GracenoteProgramInfo
+    {
+        public string tmsId { get; set; }
+        public string seriesId { get; set; }
+        public string subType { get; set; }
+        public string entityType { get; set; }
+        public string title { get; set; }
+        public string episodeTitle { get; set; }
+        public string eventTitle { get; set; }
+        public string longDescription { get; set; }
+        public string shortDescription { get; set; }
+        public string[] genres { get; set; }
+        public string audience { get; set; }
+        public int seasonNum { get; set; }
+        public int episodeNum { get; set; }
+        public int releaseYear { get; set; }
+        public string origAirDate { get; set; }
+        public List<GracenoteProgramRating> ratings { get; set; }
+        public GracenoteProgramPreferredImage preferredImage { get; set; }
+    }
+
+    public class GracenoteProgram
+    {
+        public DateTimeOffset startTime { get; set; }
+        public DateTimeOffset endTime { get; set; }
+        public List<string> qualifiers { get; set; }
+        public List<GracenoteProgramRating> ratings { get; set; }
+        public GracenoteProgramInfo program { get; set; }
     }
 }
