@@ -36,7 +36,7 @@ namespace GarneVio
             _securityManager = securityManager;
         }
 
-        private const string BaseUrl = "https://data.tmsapi.com/v1.1";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("GRACENOTE_BASE_URL") ?? "https://data.tmsapi.com/v1.1";
         private const string ApiKey = "YOUR_API_KEY";
 
         private Dictionary<string, CountryInfo> _ratingBodies;
@@ -716,7 +716,7 @@ namespace GarneVio
                 info.IsMovie = true;
             }
 
-            if (string.Equals(gracenoteProgramInfo.audience, "Chlidren", StringComparison.OrdinalIgnoreCase) ||
+            if (string.Equals(gracenoteProgramInfo.audience, "Children", StringComparison.OrdinalIgnoreCase) ||
                 info.Genres.Contains("children", StringComparer.OrdinalIgnoreCase))
             {
                 info.IsKids = true;
