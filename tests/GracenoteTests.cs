@@ -134,6 +134,19 @@ namespace GarneVio.Tests
         }
 
         [Fact]
+        public void TheSetupPageIsAmongThePluginPagesAndItsResourceOpens()
+        {
+            var name = Create().SetupUrl.Split('=').Last();
+
+            var page = new Plugin().GetPages().Single(i => i.Name == name);
+
+            using (var stream = typeof(Plugin).Assembly.GetManifestResourceStream(page.EmbeddedResourcePath))
+            {
+                Assert.NotNull(stream);
+            }
+        }
+
+        [Fact]
         public async Task TheStandInSecurityManagerRefusesWithTheSubscriptionMessage()
         {
             var error = await Assert.ThrowsAsync<Exception>(() => Create(new SecurityManager()).GetLineups(new ListingsProviderInfo(), "US", "10001", CancellationToken.None));

@@ -197,10 +197,26 @@ namespace MediaBrowser.Common.Plugins
 {
     public abstract class BasePlugin
     {
+        public abstract string Name { get; }
+
         public static string GetPluginPageUrl(string name)
         {
             return "configurationpage?name=" + name;
         }
+    }
+}
+
+namespace MediaBrowser.Model.Plugins
+{
+    public class PluginPageInfo
+    {
+        public string Name { get; set; }
+        public string EmbeddedResourcePath { get; set; }
+    }
+
+    public interface IHasWebPages
+    {
+        IEnumerable<PluginPageInfo> GetPages();
     }
 }
 
