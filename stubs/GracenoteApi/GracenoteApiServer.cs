@@ -88,7 +88,7 @@ namespace GracenoteApi
 
                 return new JsonArray(_data["airings"].AsArray()
                     .Where(i => Is(i["stationId"], stationId))
-                    .Where(i => DateTimeOffset.Parse((string)i["startTime"]) >= start && DateTimeOffset.Parse((string)i["startTime"]) < end)
+                    .Where(i => DateTimeOffset.Parse((string)i["startTime"]) is var time && time >= start && time < end)
                     .Select(i => ToAiring(i, query["imageAspectTV"], query["imageText"]))
                     .ToArray());
             }
