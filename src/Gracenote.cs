@@ -852,6 +852,7 @@ namespace GarneVio
         public string primary { get; set; }
         public string tier { get; set; }
     }
+
     public class GracenoteProgramInfo
     {
         public string tmsId { get; set; }
