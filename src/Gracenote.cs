@@ -454,7 +454,7 @@ namespace GarneVio
                         // is still null.
                         EnsureRatings();
 
-                        foreach (var program in programs.Select(i => ToProgramInfo(info, listingsDataVersion, i, channelId, countries)))
+                        foreach (var program in programs.Select(i => ToProgramInfo(info, listingsDataVersion, i, channelId, countries)).Where(i => i != null))
                         {
                             dict[program.Id] = program;
                         }

@@ -99,6 +99,7 @@ namespace GarneVio.Tests
 
             var programs = await Create().GetProgramsAsync(info, "10003", start, start.AddDays(1), CancellationToken.None);
 
+            // The data file's airing at 07:00 has no program and is left out.
             Assert.Equal(new[] { "Little Bears", "Eyewitness News", "The Long Road" }, programs.Select(i => i.Name));
 
             var episode = programs[0];

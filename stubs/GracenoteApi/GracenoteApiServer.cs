@@ -99,7 +99,10 @@ namespace GracenoteApi
         private static JsonNode ToAiring(JsonNode airing, string aspect, string text)
         {
             var result = airing.DeepClone();
-            var program = result["program"].AsObject();
+            if (result["program"] is not JsonObject program)
+            {
+                return result;
+            }
 
             var image = program["images"].AsArray()
                 .FirstOrDefault(i => Is(i["aspect"], aspect) && Is(i["text"], text == "true" ? "yes" : "no"));
