@@ -629,12 +629,10 @@ namespace GarneVio
                 }
             }
 
-            var programId = id;
-
             // The program id combines the program id, the start time in ticks and the channel, so
             // two airings of the same program never collide in the dictionary. For example,
             // program P1 starting at tick 100 on channel 7 gets "P1T100C7".
-            info.Id = programId + "T" + info.StartDate.Ticks.ToString(CultureInfo.InvariantCulture) + "C" + channelId;
+            info.Id = id + "T" + info.StartDate.Ticks.ToString(CultureInfo.InvariantCulture) + "C" + channelId;
             info.Name = gracenoteProgramInfo.title;
 
             if (gracenoteProgramInfo.preferredImage != null)
@@ -681,7 +679,7 @@ namespace GarneVio
                 info.EpisodeTitle = gracenoteProgramInfo.eventTitle;
             }
 
-            string newID = id;
+            string showId = id;
 
             // From data version 1 onward, only an explicit series id marks a series. Older
             // listings also accept an id starting with "SH" of 14 or more characters, a "Series"
@@ -693,19 +691,19 @@ namespace GarneVio
             else
             {
                 info.IsSeries = !string.IsNullOrEmpty(gracenoteProgramInfo.seriesId) ||
-                (newID.StartsWith("SH", StringComparison.OrdinalIgnoreCase) && newID.Length >= 14) ||
+                (showId.StartsWith("SH", StringComparison.OrdinalIgnoreCase) && showId.Length >= 14) ||
                     string.Equals(gracenoteProgramInfo.subType, "Series", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(gracenoteProgramInfo.entityType, "Episode", StringComparison.OrdinalIgnoreCase);
             }
 
             // An "SH" id ending in "0000" does not name a specific episode, so the per-airing id
             // is used as the show id instead. This keeps such airings apart.
-            if (newID.StartsWith("SH", StringComparison.OrdinalIgnoreCase) && newID.EndsWith("0000", StringComparison.OrdinalIgnoreCase))
+            if (showId.StartsWith("SH", StringComparison.OrdinalIgnoreCase) && showId.EndsWith("0000", StringComparison.OrdinalIgnoreCase))
             {
-                newID = info.Id;
+                showId = info.Id;
             }
 
-            info.ShowId = newID;
+            info.ShowId = showId;
 
             if (string.Equals(gracenoteProgramInfo.entityType, "Sports", StringComparison.OrdinalIgnoreCase))
             {
