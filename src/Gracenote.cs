@@ -528,50 +528,50 @@ namespace GarneVio
 
             if (gracenoteProgram.qualifiers != null)
             {
-                foreach (var subItem in gracenoteProgram.qualifiers)
+                foreach (var qualifier in gracenoteProgram.qualifiers)
                 {
-                    if (string.Equals(subItem, "New", StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(qualifier, "New", StringComparison.OrdinalIgnoreCase))
                     {
                         info.IsNew = true;
                     }
-                    else if (string.Equals(subItem, "Repeat", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "Repeat", StringComparison.OrdinalIgnoreCase))
                     {
                         info.IsRepeat = true;
                     }
-                    else if (string.Equals(subItem, "Live", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "Live", StringComparison.OrdinalIgnoreCase))
                     {
                         info.IsLive = true;
                     }
-                    else if (string.Equals(subItem, "EI", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "EI", StringComparison.OrdinalIgnoreCase))
                     {
                         info.IsEducational = true;
                     }
-                    else if (string.Equals(subItem, "atmos", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "atmos", StringComparison.OrdinalIgnoreCase))
                     {
                         info.Audio = ProgramAudio.Atmos;
                     }
-                    else if (string.Equals(subItem, "dd 5.1", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "dd 5.1", StringComparison.OrdinalIgnoreCase))
                     {
                         info.Audio = ProgramAudio.DolbyDigital;
                     }
-                    else if (string.Equals(subItem, "dd", StringComparison.OrdinalIgnoreCase) ||
-                        string.Equals(subItem, "dolby", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "dd", StringComparison.OrdinalIgnoreCase) ||
+                        string.Equals(qualifier, "dolby", StringComparison.OrdinalIgnoreCase))
                     {
                         info.Audio = ProgramAudio.DolbyDigital;
                     }
-                    else if (string.Equals(subItem, "Stereo", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "Stereo", StringComparison.OrdinalIgnoreCase))
                     {
                         info.Audio = ProgramAudio.Stereo;
                     }
-                    else if (string.Equals(subItem, "3D", StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(qualifier, "3D", StringComparison.OrdinalIgnoreCase))
                     {
                         info.Is3D = true;
                     }
-                    else if (subItem.IndexOf("Premiere", StringComparison.OrdinalIgnoreCase) != -1)
+                    else if (qualifier.IndexOf("Premiere", StringComparison.OrdinalIgnoreCase) != -1)
                     {
                         info.IsPremiere = true;
                     }
-                    else if (subItem.IndexOf("UHD", StringComparison.OrdinalIgnoreCase) != -1)
+                    else if (qualifier.IndexOf("UHD", StringComparison.OrdinalIgnoreCase) != -1)
                     {
                         if (!info.Width.HasValue)
                         {
@@ -579,7 +579,7 @@ namespace GarneVio
                             info.Height = 2160;
                         }
                     }
-                    else if (subItem.IndexOf("HD", StringComparison.OrdinalIgnoreCase) != -1)
+                    else if (qualifier.IndexOf("HD", StringComparison.OrdinalIgnoreCase) != -1)
                     {
                         if (!info.Width.HasValue)
                         {
