@@ -301,27 +301,27 @@ namespace GarneVio
             }
         }
 
-        private bool FilterLineup(GracenoteLineup obj)
+        private bool FilterLineup(GracenoteLineup lineup)
         {
             return true;
         }
 
-        private NameIdPair ToLineupInfo(GracenoteLineup obj)
+        private NameIdPair ToLineupInfo(GracenoteLineup lineup)
         {
             var info = new NameIdPair();
-            info.Name = obj.name;
-            info.Id = obj.lineupId;
+            info.Name = lineup.name;
+            info.Id = lineup.lineupId;
 
             var extra = new List<string>();
 
-            if (!string.IsNullOrEmpty(obj.location))
+            if (!string.IsNullOrEmpty(lineup.location))
             {
-                extra.Add(obj.location);
+                extra.Add(lineup.location);
             }
 
-            if (!string.IsNullOrEmpty(obj.type))
+            if (!string.IsNullOrEmpty(lineup.type))
             {
-                extra.Add(obj.type);
+                extra.Add(lineup.type);
             }
 
             if (extra.Count > 0)
